@@ -1,0 +1,30 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using ePlanner.Menu_items;
+
+namespace ePlanner.Menu_items
+{
+    public class Lines : System.Web.UI.Page
+    {
+        protected GridView gvLines;
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            var query = "Status";
+
+            // The "Status" filter with value "1" selects which Line rows the grid shows.
+            var res = Utility.AttachDataSource(gvLines, Constants.TableName.Line, query, "1");
+
+            var dt = Utility.GetItems(Constants.TableName.Line);
+
+            var model = Utility.DataTableToList<Line>(dt);
+            foreach (var line in model)
+            {
+                var lineName = line.Name;
+
+            }
+        }
+    }
+}
