@@ -293,7 +293,7 @@ namespace ePlanner.Menu_items
             var computedGraph = (Graph)Session["ComputedGraph"];
             var optimizedPlan = OptimizePlan(computedGraph, basicGraph);
             DisplayPlan(optimizedPlan);
-
+            UpdatePlanInDB(optimizedPlan);
         }
 
         private void UpdatePlanInDB(Graph plan)
