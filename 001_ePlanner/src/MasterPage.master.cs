@@ -10,10 +10,10 @@ public partial class MasterPage : System.Web.UI.MasterPage
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        string SITE_NAME = Server.MapPath("");
+        string SITE_NAME = Server.MapPath(".");
         // Keeps only the last folder name of the page's physical path, so a page under a folder
         // named Plan yields "Plan".
-        SITE_NAME = SITE_NAME.Substring(SITE_NAME.LastIndexOf("\\") + 1, SITE_NAME.Length - SITE_NAME.LastIndexOf("\\") - 1);
+        SITE_NAME = SITE_NAME.Substring(SITE_NAME.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1, SITE_NAME.Length - SITE_NAME.LastIndexOf(System.IO.Path.DirectorySeparatorChar) - 1);
         
         string userID = this.Page.User.Identity.Name.ToString();
         try
@@ -39,6 +39,9 @@ public partial class MasterPage : System.Web.UI.MasterPage
                 smds_local_menu.SiteMapProvider = "mainmenu";
                 break;
         }
+        // Mono's SiteMapDataSource keeps the provider it looked up before this point; hand it the
+        // one chosen above.
+        smds_local_menu.Provider = SiteMap.Providers[smds_local_menu.SiteMapProvider];
 
 
     }
