@@ -94,7 +94,7 @@ namespace ePlanner.Tests
             graph.ComputeCPM();
             Assert.Equal(21, graph.MakeSpan);
 
-            var hive = new Hive(5, 4, 2, 2, 5, 5, graph, basic);
+            var hive = new Hive(10, 4, 5, 2, 10, 10, graph, basic);
             hive.Solve(true);
             var best = hive.bestMemoryMatrix;
 
