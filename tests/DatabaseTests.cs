@@ -81,7 +81,7 @@ namespace ePlanner.Tests
         }
 
         [Fact]
-        public void Transactions_roll_back_commit_and_commit_on_dispose()
+        public void Transactions_roll_back_commit_and_roll_back_on_dispose()
         {
             var name = UniqueName();
             var insert = "INSERT INTO TestItem (Name) VALUES (@Name)";
@@ -98,11 +98,22 @@ namespace ePlanner.Tests
                 committed.Commit();
                 Assert.Equal(1, CountRows(db, name));
 
-                using (new Transaction(db))
+                Assert.Throws<InvalidOperationException>(new Action(() =>
                 {
-                    db.Insert(insert, new[] { new SqlParameter("Name", name) });
-                }
-                Assert.Equal(2, CountRows(db, name));
+                    using (new Transaction(db))
+                    {
+                        db.Insert(insert, new[] { new SqlParameter("Name", name) });
+                        throw new InvalidOperationException();
+                    }
+                }));
+                Assert.Equal(1, CountRows(db, name));
+
+                var lost = new Transaction(db);
+                db.Insert(insert, new[] { new SqlParameter("Name", name) });
+                db.Disconnect();
+                Assert.ThrowsAny<Exception>(() => lost.Commit());
+                new Transaction(db).Commit();
+                Assert.Equal(1, CountRows(db, name));
             }
         }
 

@@ -57,7 +57,8 @@ namespace ePlanner.Tests
         public void Products_are_added_to_a_shift_line_by_line_and_removed()
         {
             DateTime date;
-            var shiftID = NewShifts(out date)["1"];
+            var shifts = NewShifts(out date);
+            var shiftID = shifts["1"];
             DataPage.AddProductToShift("3", "A100", shiftID);
             DataPage.AddProductToShift("2", "B200", shiftID);
 
@@ -72,10 +73,23 @@ namespace ePlanner.Tests
             var planned = Jobs(DataPage.getProductsForShift(shiftID));
             Assert.Equal(new[] { "A100", "B200" }, planned.Select(j => j["PartNumber"]).OrderBy(p => p));
             Assert.All(planned, job => Assert.Equal(2, job["NoSubProducts"]));
-            var available = Jobs(DataPage.getAvailableProducts(shiftID)).Select(j => j["PartNumber"]).ToList();
-            Assert.DoesNotContain("A100", available);
-            Assert.DoesNotContain("B200", available);
-            Assert.Contains("C300", available);
+            // C300, planned in the two other shifts, is still one product on one line; rows of
+            // one part number that come apart are still grouped under it.
+            DataPage.AddProductToShift("1", "C300", shifts["2"]);
+            DataPage.AddProductToShift("1", "C300", shifts["3"]);
+            var available = Jobs(DataPage.getAvailableProducts(shiftID));
+            Assert.Equal(new[] { "C300" }, available.Select(j => j["PartNumber"]));
+            Assert.Equal(1, available[0]["NoSubProducts"]);
+            using (var db = new Database())
+            {
+                foreach (var productID in new[] { 1, 3, 2 })
+                {
+                    db.Insert("INSERT INTO [Plan] (ProductID, QtyPlanned, QtyDone, StatusID, [Order], ShiftID) VALUES (@ProductID, 1, 0, 1, 1, @ShiftID)",
+                        new[] { new SqlParameter("ProductID", productID), new SqlParameter("ShiftID", Convert.ToInt64(shifts["2"])) });
+                }
+            }
+            var grouped = Jobs(DataPage.getProductsForShift(shifts["2"]));
+            Assert.Equal(new object[] { 1, 2, 1 }, grouped.Select(j => j["NoSubProducts"]));
 
             Assert.Throws<FormatException>(() => DataPage.AddProductToShift("many", "C300", shiftID));
             DataPage.RemoveProductFromShift("A100", shiftID);

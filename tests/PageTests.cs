@@ -82,12 +82,12 @@ namespace ePlanner.Tests
         {
             DateTime date;
             var shiftID = PageMethodTests.NewShifts(out date)["1"];
-            DataPage.AddProductToShift("1", "A100", shiftID);
+            DataPage.AddProductToShift("2", "A100", shiftID);
             DataPage.AddProductToShift("1", "B200", shiftID);
             var url = "/ePlanner/Menu_items/Plan.aspx?ShiftID=" + shiftID;
 
             var html = Get(url);
-            Assert.Equal("|Timer |SMT 1 0 A100 10 10 B200 11 |SMT 2 10 A100 11 11 B200 21", Chart(html));
+            Assert.Equal("|Timer |SMT 1 0 A100 20 20 B200 21 |SMT 2 20 A100 22 22 B200 32", Chart(html));
 
             var form = new NameValueCollection();
             foreach (Match field in Regex.Matches(html, @"<input type=""hidden"" name=""([^""]+)"" id=""[^""]*"" value=""([^""]*)"""))
@@ -96,9 +96,12 @@ namespace ePlanner.Tests
             }
             form[Regex.Match(html, @"name=""([^""]+)"" value=""Optimize""").Groups[1].Value] = "Optimize";
             var optimized = Encoding.UTF8.GetString(client.UploadValues(Site + url, form));
-            Assert.Equal("|Timer |SMT 1 0 B200 1 1 A100 11 |SMT 2 1 B200 11 11 A100 12", Chart(optimized));
+            var best = "|Timer |SMT 1 0 B200 1 1 A100 21 |SMT 2 1 B200 11 21 A100 23";
+            Assert.Equal(best, Chart(optimized));
 
-            Assert.Equal("|Timer |SMT 1 0 B200 1 1 A100 11 |SMT 2 1 B200 11 11 A100 12", Chart(Get(url)));
+            Assert.Equal(best, Chart(Get(url)));
+            // With the session gone, Optimize builds the plan again from the database.
+            Assert.Equal(best, Chart(Encoding.UTF8.GetString(new WebClient().UploadValues(Site + url, form))));
         }
     }
 }

@@ -143,9 +143,7 @@ namespace ePlanner
             get { return _connectionString; }
             set
             {
-                // The comparison ignores case, so a change that only alters case keeps the current
-                // connection.
-                if (!String.Equals(_connectionString, value, StringComparison.InvariantCultureIgnoreCase))
+                if (!String.Equals(_connectionString, value, StringComparison.Ordinal))
                 {
                     _connectionString = value;
                     // Dropping the connection forces the next Connect to build one from the new

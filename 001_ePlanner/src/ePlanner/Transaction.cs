@@ -37,12 +37,13 @@ namespace ePlanner
                 {
                     _database._transaction.Commit();
                 }
-                catch { }
-
-                // The transaction is cleared even when Commit throws, so a failed commit is not
-                // reported to the caller and a new transaction can be started.
-                _database._transaction.Dispose();
-                _database._transaction = null;
+                finally
+                {
+                    // The transaction is cleared even when Commit throws, so a new transaction can
+                    // be started; the failure still reaches the caller.
+                    _database._transaction.Dispose();
+                    _database._transaction = null;
+                }
             }
         }
         public void Rollback()
@@ -62,12 +63,12 @@ namespace ePlanner
         #endregion
         #region IDisposable Members
         /// <summary>
-        /// Disposing commits rather than rolls back, so a using block without an explicit Rollback
-        /// keeps its work even after an exception.
+        /// Disposing rolls back what was not committed, so a using block that ends in an exception
+        /// keeps none of its work.
         /// </summary>
         public void Dispose()
         {
-            Commit();
+            Rollback();
         }
         #endregion
     }

@@ -65,9 +65,9 @@ namespace ePlanner.Menu_items
 
                 foreach (var plan in productsForShift[line.ID])
                 {
-                    // The cycle time is rounded to a whole number, so the graph cost is one
-                    // piece's cycle time and not multiplied by QtyPlanned.
-                    var cost = Convert.ToInt32(plan.RelatedProduct.CycleTime);
+                    // The cost is the planned quantity times the cycle time, rounded to a whole
+                    // number as the chart draws whole units.
+                    var cost = Convert.ToInt32(plan.RelatedProduct.CycleTime * plan.QtyPlanned);
 
                     var operation = new Operation(plan.ID, plan.RelatedProduct.PartNumber, machine, cost)
                     {
@@ -111,8 +111,8 @@ namespace ePlanner.Menu_items
             {
                 graph.WriteMachineOperations(machine);
             }
-            // Both graphs are kept in Session for btnOptimize_Click; if the session expires, the
-            // casts there give null.
+            // Both graphs are kept in Session for btnOptimize_Click, which builds them again if
+            // the session has expired.
             Session["BasicGraph"] = basicGraph;
             Session["ComputedGraph"] = graph;
             DisplayPlan(graph);
@@ -289,6 +289,11 @@ namespace ePlanner.Menu_items
 
         protected void btnOptimize_Click(object sender, EventArgs e)
         {
+            if (Session["ComputedGraph"] == null)
+            {
+                CreateJobShop(Convert.ToInt64(hidShiftID.Value));
+                plcLines.Controls.Clear();
+            }
             var basicGraph = (Graph)Session["BasicGraph"];
             var computedGraph = (Graph)Session["ComputedGraph"];
             var optimizedPlan = OptimizePlan(computedGraph, basicGraph);

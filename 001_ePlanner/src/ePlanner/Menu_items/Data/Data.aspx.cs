@@ -104,11 +104,10 @@ namespace ePlanner.Menu_items.Data
                 }
                 else
                 {
-                    // Duplicates are added to the last job, not to the job found by part number;
-                    // this groups correctly only while rows with the same part number arrive next
-                    // to each other, and the query has no ORDER BY to promise that.
-                    plannedJobs[plannedJobs.Count - 1].NoSubProducts += 1;
-                    plannedJobs[plannedJobs.Count - 1].RelatedProducts.Add(prod);
+                    // Duplicates are added to the job found by part number, as the query has no
+                    // ORDER BY to keep rows with the same part number together.
+                    plannedJobs[partNumbers.IndexOf(prod.PartNumber)].NoSubProducts += 1;
+                    plannedJobs[partNumbers.IndexOf(prod.PartNumber)].RelatedProducts.Add(prod);
                 }
 
             }
@@ -125,7 +124,7 @@ namespace ePlanner.Menu_items.Data
                     ProductInfo.LineID,
                     ProductInfo.CycleTime,
                     ProductInfo.Setup
-            FROM ProductInfo LEFT JOIN [Plan] ON [Plan].ProductID = ProductInfo.ID 
+            FROM ProductInfo
             WHERE  ProductInfo.ID NOT IN (
 SELECT ProductInfo.ID  FROM ProductInfo JOIN [Plan] ON [Plan].ProductID = ProductInfo.ID 
             WHERE  [Plan].ShiftID = @shiftId)";
@@ -157,8 +156,8 @@ SELECT ProductInfo.ID  FROM ProductInfo JOIN [Plan] ON [Plan].ProductID = Produc
                 }
                 else
                 {
-                    plannedJobs[plannedJobs.Count - 1].NoSubProducts += 1;
-                    plannedJobs[plannedJobs.Count - 1].RelatedProducts.Add(prod);
+                    plannedJobs[partNumbers.IndexOf(prod.PartNumber)].NoSubProducts += 1;
+                    plannedJobs[partNumbers.IndexOf(prod.PartNumber)].RelatedProducts.Add(prod);
                 }
 
             }
