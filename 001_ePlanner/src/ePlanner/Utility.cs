@@ -74,11 +74,15 @@ namespace ePlanner
         /// </summary>
         public static Dictionary<long, List<Plan>> GetProductsForShift(long shiftID)
         {
-            var plans = GetLinesForShift(shiftID).ToDictionary(line => line.ID, line => new List<Plan>());
+            var plans = new Dictionary<long, List<Plan>>();
             var dt = GetItemsWithQuery(Plan.SelectSql + "WHERE [Plan].ShiftID = @ShiftID ORDER BY [Plan].[Order]", new SqlParameter("ShiftID", shiftID));
             foreach (DataRow row in dt.Rows)
             {
                 var plan = Plan.FromRow(row);
+                if (!plans.ContainsKey(plan.RelatedProduct.LineID))
+                {
+                    plans[plan.RelatedProduct.LineID] = new List<Plan>();
+                }
                 plans[plan.RelatedProduct.LineID].Add(plan);
             }
             return plans;

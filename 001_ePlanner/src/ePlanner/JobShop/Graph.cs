@@ -61,7 +61,7 @@ namespace ePlanner.JobShop
             }
         }
 
-        private static void Link(Operation before, Operation after)
+        internal static void Link(Operation before, Operation after)
         {
             before.Succ.Add(after);
             after.Pred.Add(before);

@@ -17,8 +17,7 @@ namespace ePlanner.JobShop
             var last = operations.LastOrDefault();
             if (last != null)
             {
-                last.Succ.Add(operation);
-                operation.Pred.Add(last);
+                Graph.Link(last, operation);
             }
             operations.Add(operation);
         }
