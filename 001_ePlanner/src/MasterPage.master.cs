@@ -15,7 +15,7 @@ public partial class MasterPage : System.Web.UI.MasterPage
         // named Plan yields "Plan".
         SITE_NAME = SITE_NAME.Substring(SITE_NAME.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1, SITE_NAME.Length - SITE_NAME.LastIndexOf(System.IO.Path.DirectorySeparatorChar) - 1);
         
-        string userID = this.Page.User.Identity.Name.ToString();
+        string userID = this.Page.User.Identity.Name;
         try
         {
             // Keeps the last seven characters of the login name; a name shorter than seven throws

@@ -13,14 +13,12 @@ namespace ePlanner
     public static class Utility
     {
         /// <summary>
-        /// Binds the grid to the table's rows whose column holds the value, and returns those rows.
+        /// Binds the grid to the table's rows whose column holds the value.
         /// </summary>
-        public static DataTable AttachDataSource(GridView grid, string table, string column, string value)
+        public static void AttachDataSource(GridView grid, string table, string column, string value)
         {
-            var dt = GetItemsWithQuery(String.Format("SELECT * FROM [{0}] WHERE [{1}] = @value", table, column), new SqlParameter("value", value));
-            grid.DataSource = dt;
+            grid.DataSource = GetItemsWithQuery(String.Format("SELECT * FROM [{0}] WHERE [{1}] = @value", table, column), new SqlParameter("value", value));
             grid.DataBind();
-            return dt;
         }
 
         public static DataTable GetItems(string table)

@@ -10,9 +10,8 @@ namespace ePlanner.JobShop
         public static Graph CreateDisjunctiveGraph(Graph graph)
         {
 
-            Graph disjunctiveGraph = new Graph();
             // Edges are added to a deep clone, so the conjunctive graph passed in stays unchanged.
-            disjunctiveGraph = graph.DeepClone();
+            Graph disjunctiveGraph = graph.DeepClone();
 
             foreach (Machine mach in disjunctiveGraph.machines)
             {
@@ -25,11 +24,9 @@ namespace ePlanner.JobShop
         // Checking if a graph is acyclic
         public static Boolean IsAcyclic(List<Operation> operations)
         {
-            List<Operation> myGraph = new List<Operation>();
-
             // Works on a deep copy because the loop below deletes edges; the caller's operations
             // keep their Pred and Succ lists.
-            myGraph = operations.DeepClone();
+            List<Operation> myGraph = operations.DeepClone();
 
             List<Operation> orderedOperations = new List<Operation>();
 

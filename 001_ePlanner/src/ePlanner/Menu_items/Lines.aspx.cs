@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using ePlanner.Menu_items;
 
 namespace ePlanner.Menu_items
 {
@@ -15,7 +14,7 @@ namespace ePlanner.Menu_items
             var query = "Status";
 
             // The "Status" filter with value "1" selects which Line rows the grid shows.
-            var res = Utility.AttachDataSource(gvLines, Constants.TableName.Line, query, "1");
+            Utility.AttachDataSource(gvLines, Constants.TableName.Line, query, "1");
 
             var dt = Utility.GetItems(Constants.TableName.Line);
 

@@ -92,13 +92,11 @@ namespace ePlanner.Menu_items
             //adds jobs to graph
             foreach (var job in jobs)
             {
-                var j = job;
-                graph.AddJob(j);
+                graph.AddJob(job);
             }
-            var basicGraph = new Graph();
             // The clone is taken before disjunctive edges and CPM, so the optimizer starts from a
             // graph without machine ordering or computed times.
-            basicGraph = graph.DeepClone();
+            var basicGraph = graph.DeepClone();
             //called only once after creating the graph, same-machine operations are noted
             graph.machines.ForEach(m => graph.AddDisjunctiveEdges(m));
 
@@ -135,7 +133,6 @@ namespace ePlanner.Menu_items
             for (int i = 0; i < graph.MakeSpan + 15; i++)
             {
                 var draw = new TableRow();
-                var cell = new TableCell();
                 draw.CssClass = "tblOsaY";
                 draw.Height = Unit.Parse(10 * scaleFactor + "px");
 
@@ -166,7 +163,6 @@ namespace ePlanner.Menu_items
                 rowHeader.Cells.Add(lineHeaderCell);
                 line.Rows.Add(rowHeader);
 
-                string bigHtml = string.Empty;
                 var lastFinishing = 0;
 
                 // The loop walks the line one pixel at a time. Rows are checked only for an
@@ -192,7 +188,7 @@ namespace ePlanner.Menu_items
 
                         // Only integer Est values times 5 hit i exactly; an operation whose start
                         // falls between pixels is never drawn.
-                        if ((operation.Est) * scaleFactor == i)
+                        if (operation.Est * scaleFactor == i)
                         {
                             // A pause row is added only when some idle time has built up, so
                             // operations that follow each other get no empty row between them.
@@ -208,7 +204,7 @@ namespace ePlanner.Menu_items
                             var c = new TableCell();
                             var table1 = new Table();
                             table1.CssClass = "tblPlannedProduct";
-                            table1.ID = Convert.ToString(String.Format("PlanID-{0}", operation.PlanID));
+                            table1.ID = String.Format("PlanID-{0}", operation.PlanID);
 
                             var r_time_st = new TableRow();
                             r_time_st.Controls.Add(new TableCell
@@ -249,7 +245,7 @@ namespace ePlanner.Menu_items
                             found = true;
                             break;
                         }
-                        else if ((operation.Est) * scaleFactor < i && (operation.Eet) * scaleFactor > i)
+                        else if (operation.Est * scaleFactor < i && operation.Eet * scaleFactor > i)
                         {
                             lastFinishing = 0;
                             found = true;

@@ -20,7 +20,7 @@ namespace ePlanner.Menu_items.Data
             {
                 if (Request.QueryString["ShiftID"] != null)
                 {
-                    var shiftID = Convert.ToString(Request.QueryString["ShiftID"]);
+                    var shiftID = Request.QueryString["ShiftID"];
                     hidShiftID.Value = shiftID;
                     Page.ClientScript.RegisterStartupScript(GetType(), "loadData", "loadData();", true);
                 }
@@ -62,7 +62,6 @@ namespace ePlanner.Menu_items.Data
         [System.Web.Services.WebMethod]
         public static string getProductsForShift(string shiftId)
         {
-            List<ProductInfo> plannedProds = new List<ProductInfo>();
             // The value is the shift ID, bound as @shiftId; Convert.ToInt32 throws on text that is
             // not a number.
             var lineId = Convert.ToInt32(shiftId);
@@ -79,7 +78,7 @@ namespace ePlanner.Menu_items.Data
             foreach (DataRow row in dt.Rows)
             {
                 // LineID is read twice, once for the constructor and once in the initializer.
-                var prod = new ProductInfo((Int16)Convert.ToInt16(row["LineID"]))
+                var prod = new ProductInfo(Convert.ToInt16(row["LineID"]))
                 {
                     ID = long.Parse(Convert.ToString(row["ID"])),
                     PartNumber = Convert.ToString(row["PartNumber"]),
@@ -118,7 +117,6 @@ namespace ePlanner.Menu_items.Data
         [System.Web.Services.WebMethod]
         public static string getAvailableProducts(string shiftId)
         {
-            List<ProductInfo> availableProds = new List<ProductInfo>();
             var lineId = Convert.ToInt32(shiftId);
             var query_ge = @"SELECT ProductInfo.PartNumber,ProductInfo.PartNumberSAP,ProductInfo.ID,
                     ProductInfo.LineID,
@@ -133,7 +131,7 @@ SELECT ProductInfo.ID  FROM ProductInfo JOIN [Plan] ON [Plan].ProductID = Produc
             List<string> partNumbers = new List<string>();
             foreach (DataRow row in dt.Rows)
             {
-                var prod = new ProductInfo((Int16)Convert.ToInt16(row["LineID"]))
+                var prod = new ProductInfo(Convert.ToInt16(row["LineID"]))
                 {
                     ID = long.Parse(Convert.ToString(row["ID"])),
                     PartNumber = Convert.ToString(row["PartNumber"]),
@@ -279,8 +277,7 @@ SELECT ProductInfo.ID  FROM ProductInfo JOIN [Plan] ON [Plan].ProductID = Produc
             if (String.IsNullOrEmpty(parShiftID)) return "";
             var shiftID = Convert.ToInt64(parShiftID);
             var shift = new Shift(shiftID);
-            string json = string.Empty;
-            json = new JavaScriptSerializer().Serialize(shift);
+            var json = new JavaScriptSerializer().Serialize(shift);
 
             return json;
         }

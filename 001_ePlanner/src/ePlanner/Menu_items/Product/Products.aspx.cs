@@ -29,7 +29,7 @@ namespace ePlanner.Menu_items.Product
             List<string> partNumbers = new List<string>();
             foreach (DataRow row in dt.Rows)
             {
-                var prod = new ProductInfo((Int16)Convert.ToInt16(row["LineID"]))
+                var prod = new ProductInfo(Convert.ToInt16(row["LineID"]))
                 {
                     ID = long.Parse(Convert.ToString(row["ID"])),
                     PartNumber = Convert.ToString(row["PartNumber"]),
