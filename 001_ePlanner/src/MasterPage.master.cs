@@ -10,10 +10,10 @@ public partial class MasterPage : System.Web.UI.MasterPage
 {
     protected void Page_Load(object sender, EventArgs e)
     {
-        string SITE_NAME = Server.MapPath(".");
+        string folderName = Server.MapPath(".");
         // Keeps only the last folder name of the page's physical path, so a page under a folder
         // named Plan yields "Plan".
-        SITE_NAME = SITE_NAME.Substring(SITE_NAME.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1, SITE_NAME.Length - SITE_NAME.LastIndexOf(System.IO.Path.DirectorySeparatorChar) - 1);
+        folderName = folderName.Substring(folderName.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1, folderName.Length - folderName.LastIndexOf(System.IO.Path.DirectorySeparatorChar) - 1);
         
         string userID = this.Page.User.Identity.Name;
         try
@@ -27,13 +27,13 @@ public partial class MasterPage : System.Web.UI.MasterPage
             userID = "E999000";
         }
 
-        switch (SITE_NAME)
+        switch (folderName)
         {
             case "Data":
             case "Plan":
                 // Provider names are built from the folder name, so each listed folder needs a
                 // matching "SM_" provider configured; other folders use the main menu.
-                smds_local_menu.SiteMapProvider = "SM_" + SITE_NAME;
+                smds_local_menu.SiteMapProvider = "SM_" + folderName;
                 break;
             default:
                 smds_local_menu.SiteMapProvider = "mainmenu";

@@ -171,16 +171,16 @@ namespace ePlanner.Menu_items
                 for (int i = 0; i < graph.MakeSpan * scaleFactor; i++)
                 {
                     var found = false;
-                    var r = new TableRow();
+                    var pauseRow = new TableRow();
                     var pauseCell = new TableCell();
                     pauseCell.Text = String.Format("<small>Pause<small>");
                     pauseCell.CssClass = "tdPause";
-                    r.BorderStyle = BorderStyle.Solid;
-                    r.BorderColor = System.Drawing.Color.Gray;
-                    r.BorderWidth = Unit.Parse("1px");
-                    r.Height = Unit.Parse(lastFinishing + "px");
+                    pauseRow.BorderStyle = BorderStyle.Solid;
+                    pauseRow.BorderColor = System.Drawing.Color.Gray;
+                    pauseRow.BorderWidth = Unit.Parse("1px");
+                    pauseRow.Height = Unit.Parse(lastFinishing + "px");
 
-                    r.Cells.Add(pauseCell);
+                    pauseRow.Cells.Add(pauseCell);
 
                     for (int j = 0; j < machine.operations.Count; j++)
                     {
@@ -192,19 +192,19 @@ namespace ePlanner.Menu_items
                         {
                             // A pause row is added only when some idle time has built up, so
                             // operations that follow each other get no empty row between them.
-                            if (r.Height.Value > 0)
+                            if (pauseRow.Height.Value > 0)
                             {
-                                line.Rows.Add(r);
+                                line.Rows.Add(pauseRow);
                                 lastFinishing = 0;
                             }
 
-                            var r2 = new TableRow();
-                            r2.Attributes.Add("planID", operation.ID.ToString());
-                            r2.CssClass = "plannedProduct";
-                            var c = new TableCell();
-                            var table1 = new Table();
-                            table1.CssClass = "tblPlannedProduct";
-                            table1.ID = String.Format("PlanID-{0}", operation.PlanID);
+                            var productRow = new TableRow();
+                            productRow.Attributes.Add("planID", operation.ID.ToString());
+                            productRow.CssClass = "plannedProduct";
+                            var productCell = new TableCell();
+                            var productTable = new Table();
+                            productTable.CssClass = "tblPlannedProduct";
+                            productTable.ID = String.Format("PlanID-{0}", operation.PlanID);
 
                             var r_time_st = new TableRow();
                             r_time_st.Controls.Add(new TableCell
@@ -212,15 +212,15 @@ namespace ePlanner.Menu_items
                                 Text = String.Format("<strong>{0}</strong>", operation.Est),
                                 CssClass = "tdStartTime bigger"
                             });
-                            table1.Controls.Add(r_time_st);
+                            productTable.Controls.Add(r_time_st);
 
-                            var r1 = new TableRow();
-                            r1.Controls.Add(new TableCell
+                            var detailRow = new TableRow();
+                            detailRow.Controls.Add(new TableCell
                             {
                                 CssClass = "tdDetail",
                                 Text = string.Format("<img src='/Images/circle_detail.png'/><h4>{0}<br/><small>{1}</small></h4>", HttpUtility.HtmlEncode(operation.Name), HttpUtility.HtmlEncode(operation.Setup))
                             });
-                            table1.Controls.Add(r1);
+                            productTable.Controls.Add(detailRow);
 
                             var r_time_end = new TableRow();
                             r_time_end.Controls.Add(new TableCell
@@ -228,19 +228,19 @@ namespace ePlanner.Menu_items
                                 Text = String.Format("<strong>{0}</strong>", operation.Eet),
                                 CssClass = "tdEndTime bigger"
                             });
-                            table1.Controls.Add(r_time_end);
+                            productTable.Controls.Add(r_time_end);
 
-                            c.Controls.Add(table1);
+                            productCell.Controls.Add(productTable);
 
-                            r2.BorderStyle = BorderStyle.Solid;
-                            r2.BorderColor = System.Drawing.Color.Gray;
-                            r2.BorderWidth = Unit.Parse("1px");
-                            var imp = Convert.ToInt32(operation.Cost);
-                            c.Height = Unit.Parse((imp * scaleFactor) + "px");
+                            productRow.BorderStyle = BorderStyle.Solid;
+                            productRow.BorderColor = System.Drawing.Color.Gray;
+                            productRow.BorderWidth = Unit.Parse("1px");
+                            var cost = Convert.ToInt32(operation.Cost);
+                            productCell.Height = Unit.Parse((cost * scaleFactor) + "px");
 
-                            r2.Cells.Add(c);
+                            productRow.Cells.Add(productCell);
 
-                            line.Rows.Add(r2);
+                            line.Rows.Add(productRow);
 
                             found = true;
                             break;
@@ -328,19 +328,19 @@ namespace ePlanner.Menu_items
         [System.Web.Services.WebMethod]
         public static string GetProducts()
         {
-            var query_ge = @"
+            var query = @"
                 SELECT DISTINCT
                     ProductInfo.PartNumber
                 FROM
                     ProductInfo
                 ORDER BY ProductInfo.PartNumber";
-            var dt = Utility.GetItemsWithQuery(query_ge);
+            var dt = Utility.GetItemsWithQuery(query);
 
             List<string> data = new List<string>();
             foreach (DataRow row in dt.Rows)
             {
-                var PartNumber = Convert.ToString(row["PartNumber"]);
-                data.Add(PartNumber);
+                var partNumber = Convert.ToString(row["PartNumber"]);
+                data.Add(partNumber);
             }
 
             var json = new JavaScriptSerializer().Serialize(data);

@@ -34,12 +34,12 @@ namespace ePlanner.Menu_items.Data
             // Convert.ToDateTime parses with the server's current culture, so the client's date
             // format has to match it.
             var shiftDate = Convert.ToDateTime(date);
-            var query_ge = @"
+            var query = @"
                 SELECT ID, ShiftNo
                 FROM
                     Shift
                 WHERE ShiftDate=@shiftDate";
-            var dt = Utility.GetItemsWithQuery(query_ge, new System.Data.SqlClient.SqlParameter("shiftDate", shiftDate));
+            var dt = Utility.GetItemsWithQuery(query, new System.Data.SqlClient.SqlParameter("shiftDate", shiftDate));
             // Keys are ShiftNo and values are shift IDs, both as strings; two shifts with the same
             // ShiftNo on one date make ToDictionary throw.
             var data = dt.AsEnumerable().ToDictionary(row => Convert.ToString(row[1]), row => Convert.ToString(row[0]));
@@ -62,17 +62,16 @@ namespace ePlanner.Menu_items.Data
         [System.Web.Services.WebMethod]
         public static string getProductsForShift(string shiftId)
         {
-            // The value is the shift ID, bound as @shiftId; Convert.ToInt32 throws on text that is
-            // not a number.
-            var lineId = Convert.ToInt32(shiftId);
-            var query_ge = @"SELECT  ProductInfo.ID,
+            // Convert.ToInt32 throws on a shift ID that is not a number.
+            var id = Convert.ToInt32(shiftId);
+            var query = @"SELECT  ProductInfo.ID,
                     ProductInfo.PartNumber,ProductInfo.PartNumberSAP,
                     ProductInfo.LineID,
                     ProductInfo.CycleTime,
                     ProductInfo.Setup
             FROM ProductInfo JOIN [Plan] ON [Plan].ProductID = ProductInfo.ID 
             WHERE [Plan].ShiftID = @shiftId ";
-            var dt = Utility.GetItemsWithQuery(query_ge, new System.Data.SqlClient.SqlParameter("shiftId", lineId));
+            var dt = Utility.GetItemsWithQuery(query, new System.Data.SqlClient.SqlParameter("shiftId", id));
             List<Job> plannedJobs = new List<Job>();
             List<string> partNumbers = new List<string>();
             foreach (DataRow row in dt.Rows)
@@ -117,8 +116,8 @@ namespace ePlanner.Menu_items.Data
         [System.Web.Services.WebMethod]
         public static string getAvailableProducts(string shiftId)
         {
-            var lineId = Convert.ToInt32(shiftId);
-            var query_ge = @"SELECT ProductInfo.PartNumber,ProductInfo.PartNumberSAP,ProductInfo.ID,
+            var id = Convert.ToInt32(shiftId);
+            var query = @"SELECT ProductInfo.PartNumber,ProductInfo.PartNumberSAP,ProductInfo.ID,
                     ProductInfo.LineID,
                     ProductInfo.CycleTime,
                     ProductInfo.Setup
@@ -126,7 +125,7 @@ namespace ePlanner.Menu_items.Data
             WHERE  ProductInfo.ID NOT IN (
 SELECT ProductInfo.ID  FROM ProductInfo JOIN [Plan] ON [Plan].ProductID = ProductInfo.ID 
             WHERE  [Plan].ShiftID = @shiftId)";
-            var dt = Utility.GetItemsWithQuery(query_ge, new System.Data.SqlClient.SqlParameter("shiftId", lineId));
+            var dt = Utility.GetItemsWithQuery(query, new System.Data.SqlClient.SqlParameter("shiftId", id));
             List<Job> plannedJobs = new List<Job>();
             List<string> partNumbers = new List<string>();
             foreach (DataRow row in dt.Rows)

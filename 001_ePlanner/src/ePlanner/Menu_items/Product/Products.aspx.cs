@@ -18,12 +18,12 @@ namespace ePlanner.Menu_items.Product
         [System.Web.Services.WebMethod]
         public static string GetProducts()
         {
-            var query_ge = @"
+            var query = @"
                 SELECT *
                 FROM
                     ProductInfo
                 ORDER BY PartNumber, LineID";
-            var dt = Utility.GetItemsWithQuery(query_ge);
+            var dt = Utility.GetItemsWithQuery(query);
 
             List<Job> plannedJobs = new List<Job>();
             List<string> partNumbers = new List<string>();
@@ -67,12 +67,12 @@ namespace ePlanner.Menu_items.Product
         [System.Web.Services.WebMethod]
         public static string GetLines()
         {
-            var query_ge = @"
+            var query = @"
                 SELECT *
                 FROM
                     Line
                 ORDER BY ID";
-            var dt = Utility.GetItemsWithQuery(query_ge);
+            var dt = Utility.GetItemsWithQuery(query);
 
             List<Line> data = new List<Line>();
             foreach (DataRow row in dt.Rows)
