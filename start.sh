@@ -32,14 +32,14 @@ wait_for() { # port, what, pid file
 if [ "${1:-}" = "stop" ]; then stop; exit 0; fi
 stop
 mkdir -p "$RUN"
-dotnet build -nologo -v q 001_ePlanner/src/ePlanner.csproj
+dotnet build -nologo -v q ePlanner/src/ePlanner.csproj
 dotnet build -nologo -v q stubs/SqlServer/SqlServer.csproj
 
-dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll "$SQL_PORT" "$RUN/ePlanner.db" 001_ePlanner/src/App_Data/ePlanner.sql > "$RUN/sqlserver.log" 2>&1 &
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll "$SQL_PORT" "$RUN/ePlanner.db" ePlanner/src/App_Data/ePlanner.sql > "$RUN/sqlserver.log" 2>&1 &
 echo $! > "$RUN/sqlserver.pid"
 wait_for "$SQL_PORT" "SQL Server stand-in" sqlserver
 
-fastcgi-mono-server4 /applications=/:"$ROOT/001_ePlanner/src" /socket=tcp:127.0.0.1:"$FASTCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
+fastcgi-mono-server4 /applications=/:"$ROOT/ePlanner/src" /socket=tcp:127.0.0.1:"$FASTCGI_PORT" > "$RUN/fastcgi.log" 2>&1 &
 echo $! > "$RUN/fastcgi.pid"
 wait_for "$FASTCGI_PORT" "fastcgi-mono-server4" fastcgi
 
