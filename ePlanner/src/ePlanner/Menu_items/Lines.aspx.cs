@@ -11,10 +11,10 @@ namespace ePlanner.Menu_items
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            var query = "Status";
+            var column = "Status";
 
             // The "Status" filter with value "1" selects which Line rows the grid shows.
-            Utility.AttachDataSource(gvLines, Constants.TableName.Line, query, "1");
+            Utility.AttachDataSource(gvLines, Constants.TableName.Line, column, "1");
 
             var dt = Utility.GetItems(Constants.TableName.Line);
 
